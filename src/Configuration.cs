@@ -261,8 +261,8 @@ namespace SyncInstaller.Controller
             public WorkerProgress(BackgroundWorker worker)
             {
                 _installWorker = worker;
-                NumCompletedMinorSteps = 0;
                 NumMinorSteps = 10;
+                NumCompletedMinorSteps = 0;
                 Result = new Result();
             }
 
