@@ -66,15 +66,15 @@ namespace SyncInstaller.Tests
         }
 
         /// <summary>
-        /// 8.0.4 stands in an earlier install found from the open command, 8.0.5 in the folder
-        /// itself. A rerun keeps the stored value, though the new Sync.exe has no version.
+        /// The earlier Sync.exe stands in the install folder itself, or in another folder that is
+        /// found from the open command. A rerun keeps the stored value, though the new Sync.exe has no version.
         /// </summary>
         [Theory]
-        [InlineData("8.0.4", "Text")]
-        [InlineData("8.0.5", "Decimal")]
-        public void HandlingFollowsTheEarlierSyncVersionAndIsKeptOnRerun(string earlierVersion, string expectedHandling)
+        [InlineData("8.0.4", "Earlier", "Text")]
+        [InlineData("8.0.5", "Sync", "Decimal")]
+        public void HandlingFollowsTheEarlierSyncVersionAndIsKeptOnRerun(string earlierVersion, string earlierFolderName, string expectedHandling)
         {
-            var earlierFolder = earlierVersion == "8.0.4" ? Path.Combine(_testFolder, "Earlier") + Path.DirectorySeparatorChar : _installFolder;
+            var earlierFolder = Path.Combine(_testFolder, earlierFolderName) + Path.DirectorySeparatorChar;
             WriteSyncExecutable(earlierFolder, earlierVersion);
             using (var openCommandKey = Registry.LocalMachine.CreateSubKey(OPEN_COMMAND_KEY))
             {
