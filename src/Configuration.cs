@@ -51,10 +51,11 @@ namespace SyncInstaller.Controller
                 {
                     if (applicationFilesRegistryKey != null)
                     {
-                        // The open command is "<dir>\<exe> -o "%1"", so the part before the
-                        // executable name is the folder, trailing backslash included. An empty
-                        // value gives "". If the name is absent, the whole command is returned.
-                        var fullPathToIXTETORSyncExecutable = ((string) applicationFilesRegistryKey.GetValue("", "")).Split(new[] {s_brand.Sync.SyncExecutable}, StringSplitOptions.None)[0];
+                        // The open command is "<dir>\<exe>" -o "%1", so the part before the
+                        // executable name, less its opening quote, is the folder, trailing backslash
+                        // included. An empty value gives "". If the name is absent, the whole command
+                        // is returned.
+                        var fullPathToIXTETORSyncExecutable = ((string) applicationFilesRegistryKey.GetValue("", "")).Split(new[] {s_brand.Sync.SyncExecutable}, StringSplitOptions.None)[0].TrimStart('"');
                         return fullPathToIXTETORSyncExecutable;
                     }
                 }
@@ -67,7 +68,7 @@ namespace SyncInstaller.Controller
                 {
                     if (applicationFilesRegistryKey != null)
                     {
-                        var fullPathToSyncExecutable = ((string) applicationFilesRegistryKey.GetValue("", "")).Split(new[] {s_brand.Sync.SyncExecutable}, StringSplitOptions.None)[0];
+                        var fullPathToSyncExecutable = ((string) applicationFilesRegistryKey.GetValue("", "")).Split(new[] {s_brand.Sync.SyncExecutable}, StringSplitOptions.None)[0].TrimStart('"');
                         return fullPathToSyncExecutable;
                     }
                 }
@@ -81,7 +82,10 @@ namespace SyncInstaller.Controller
         {
             using (var classesSubKey = Registry.LocalMachine.OpenSubKey(SOFTWARE_CLASSES_REGISTRY_KEY))
             {
-                return classesSubKey.OpenSubKey(SPREADSHEET_NUMBER_COLUMN_HANDLING_SUB_KEY) != null;
+                using (var defaultSpreadsheetNumberColumnHandlingKey = classesSubKey.OpenSubKey(SPREADSHEET_NUMBER_COLUMN_HANDLING_SUB_KEY))
+                {
+                    return defaultSpreadsheetNumberColumnHandlingKey != null;
+                }
             }
         }
 
@@ -89,8 +93,10 @@ namespace SyncInstaller.Controller
         {
             using (var classesSubKey = Registry.LocalMachine.OpenSubKey(SOFTWARE_CLASSES_REGISTRY_KEY, true))
             {
-                var defaultSpreadsheetNumberColumnHandlingKey = classesSubKey.CreateSubKey(SPREADSHEET_NUMBER_COLUMN_HANDLING_SUB_KEY);
-                defaultSpreadsheetNumberColumnHandlingKey.SetValue("", SpreadsheetNumberColumnHandlingFromSyncVersion(previousSyncVersion));
+                using (var defaultSpreadsheetNumberColumnHandlingKey = classesSubKey.CreateSubKey(SPREADSHEET_NUMBER_COLUMN_HANDLING_SUB_KEY))
+                {
+                    defaultSpreadsheetNumberColumnHandlingKey.SetValue("", SpreadsheetNumberColumnHandlingFromSyncVersion(previousSyncVersion));
+                }
             }
         }
 
@@ -98,14 +104,20 @@ namespace SyncInstaller.Controller
         {
             using (var classesSubKey = Registry.LocalMachine.OpenSubKey(SOFTWARE_CLASSES_REGISTRY_KEY, true))
             {
-                var syncExtensionKey = classesSubKey.CreateSubKey(".sync");
-                syncExtensionKey.SetValue("", "DorlavexSyncFile");
+                using (var syncExtensionKey = classesSubKey.CreateSubKey(".sync"))
+                {
+                    syncExtensionKey.SetValue("", "DorlavexSyncFile");
+                }
 
-                var defaultIconKey = classesSubKey.CreateSubKey(@"DorlavexSyncFile\DefaultIcon");
-                defaultIconKey.SetValue("", Path.Combine(directoryPath, "sync.ico"));
+                using (var defaultIconKey = classesSubKey.CreateSubKey(@"DorlavexSyncFile\DefaultIcon"))
+                {
+                    defaultIconKey.SetValue("", Path.Combine(directoryPath, "sync.ico"));
+                }
 
-                var openCommandKey = classesSubKey.CreateSubKey(OPEN_COMMAND_SUB_KEY);
-                openCommandKey.SetValue("", Path.Combine(directoryPath, s_brand.Sync.SyncExecutable) + " -o \"%1\"");
+                using (var openCommandKey = classesSubKey.CreateSubKey(OPEN_COMMAND_SUB_KEY))
+                {
+                    openCommandKey.SetValue("", "\"" + Path.Combine(directoryPath, s_brand.Sync.SyncExecutable) + "\" -o \"%1\"");
+                }
             }
         }
 
@@ -123,7 +135,7 @@ namespace SyncInstaller.Controller
         private void CopyAndExtractFilePackage(DirectoryInfo directory)
         {
             _progress.StepMinor = "Copying file package to destination directory.";
-            var zipFilePath = directory.FullName + Path.ChangeExtension(s_brand.Sync.SyncExecutable, "zip");
+            var zipFilePath = Path.Combine(directory.FullName, Path.ChangeExtension(s_brand.Sync.SyncExecutable, "zip"));
             File.WriteAllBytes(zipFilePath, Resources.SyncZIP);
             _progress.NumCompletedMinorSteps++;
 

@@ -31,7 +31,7 @@ namespace SyncInstaller.Tests
 
         public ConfigurationTests()
         {
-            _installFolder = Path.Combine(_testFolder, "Sync");
+            _installFolder = Path.Combine(_testFolder, "My Sync");
             Directory.CreateDirectory(_testFolder);
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(_testFolder, "eventlog"));
             using (var classesKey = Registry.LocalMachine.CreateSubKey(CLASSES_KEY))
@@ -58,7 +58,8 @@ namespace SyncInstaller.Tests
             Assert.Empty(Directory.GetFiles(_testFolder, "*.zip", SearchOption.AllDirectories));
             Assert.Equal("DorlavexSyncFile", ClassesValue(".sync"));
             Assert.Equal(Path.Combine(_installFolder, "sync.ico"), ClassesValue(@"DorlavexSyncFile\DefaultIcon"));
-            Assert.Equal(Path.Combine(_installFolder, "Sync.exe") + " -o \"%1\"", ClassesValue(@"DorlavexSyncFile\shell\open\command"));
+            Assert.Equal("\"" + Path.Combine(_installFolder, "Sync.exe") + "\" -o \"%1\"", ClassesValue(@"DorlavexSyncFile\shell\open\command"));
+            Assert.Equal(_installFolder + Path.DirectorySeparatorChar, Configuration.GetExistingApplicationFilesLocation());
             Assert.Equal("Decimal", ClassesValue(@"DorlavexSyncFile\DefaultSpreadsheetNumberColumnHandling"));
             Assert.True(EventLog.SourceExists("Sync"));
             Assert.All(_percentages, percentage => Assert.InRange(percentage, 0, 100));
@@ -71,7 +72,7 @@ namespace SyncInstaller.Tests
         /// </summary>
         [Theory]
         [InlineData("8.0.4", "Earlier", "Text")]
-        [InlineData("8.0.5", "Sync", "Decimal")]
+        [InlineData("8.0.5", "My Sync", "Decimal")]
         public void HandlingFollowsTheEarlierSyncVersionAndIsKeptOnRerun(string earlierVersion, string earlierFolderName, string expectedHandling)
         {
             var earlierFolder = Path.Combine(_testFolder, earlierFolderName) + Path.DirectorySeparatorChar;
