@@ -55,8 +55,7 @@ namespace SyncInstaller.Controller
                         // executable name, less its opening quote, is the folder, trailing backslash
                         // included. An empty value gives "". If the name is absent, the whole command
                         // is returned.
-                        var fullPathToIXTETORSyncExecutable = ((string) applicationFilesRegistryKey.GetValue("", "")).Split(new[] {s_brand.Sync.SyncExecutable}, StringSplitOptions.None)[0].TrimStart('"');
-                        return fullPathToIXTETORSyncExecutable;
+                        return ((string) applicationFilesRegistryKey.GetValue("", "")).Split(new[] {s_brand.Sync.SyncExecutable}, StringSplitOptions.None)[0].TrimStart('"');
                     }
                 }
             }
@@ -68,8 +67,7 @@ namespace SyncInstaller.Controller
                 {
                     if (applicationFilesRegistryKey != null)
                     {
-                        var fullPathToSyncExecutable = ((string) applicationFilesRegistryKey.GetValue("", "")).Split(new[] {s_brand.Sync.SyncExecutable}, StringSplitOptions.None)[0].TrimStart('"');
-                        return fullPathToSyncExecutable;
+                        return ((string) applicationFilesRegistryKey.GetValue("", "")).Split(new[] {s_brand.Sync.SyncExecutable}, StringSplitOptions.None)[0].TrimStart('"');
                     }
                 }
             }
