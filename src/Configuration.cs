@@ -123,7 +123,7 @@ namespace SyncInstaller.Controller
         {
             // No earlier install found, or 8.0.5 and later, gives "Decimal". Older builds give
             // "Text", e.g. 8.0.4 -> Text, 8.0.5 -> Decimal.
-            if (ReferenceEquals(previousSyncVersion, null) || previousSyncVersion >= new Version(8, 0, 5))
+            if (previousSyncVersion == null || previousSyncVersion >= new Version(8, 0, 5))
             {
                 return "Decimal";
             }
@@ -187,7 +187,7 @@ namespace SyncInstaller.Controller
             var syncVersion = FileVersionInfo.GetVersionInfo(syncApplicationFile).FileVersion;
             // A FileVersion that Version cannot parse throws. That ends the install through the
             // catch in InstallWork.
-            return ReferenceEquals(syncVersion, null) ? null : new Version(syncVersion);
+            return syncVersion == null ? null : new Version(syncVersion);
         }
 
         private void InstallWork(object sender, DoWorkEventArgs e)
